@@ -51,7 +51,7 @@ public sealed class CoreWebView2
     CancellationTokenSource loading;
 
     public CoreWebView2Settings Settings { get; } = new();
-    public string Source { get; private set; }
+    public string Source => index < 0 ? null : history[index];
     public string DocumentTitle { get; private set; }
     internal bool CanGoBack => index > 0;
     internal bool CanGoForward => index < history.Count - 1;
@@ -68,7 +68,7 @@ public sealed class CoreWebView2
             return;
         history.RemoveRange(++index, history.Count - index);
         history.Add(uri);
-        _ = Load(uri);
+        _ = Load();
     }
 
     internal void Go(int step)
@@ -76,7 +76,7 @@ public sealed class CoreWebView2
         if (!Starting(history[index + step]))
             return;
         index += step;
-        _ = Load(history[index]);
+        _ = Load();
     }
 
     public void Reload() => Go(0);
@@ -90,18 +90,17 @@ public sealed class CoreWebView2
         return !e.Cancel;
     }
 
-    async Task Load(string uri)
+    async Task Load()
     {
         loading?.Cancel();
         var cancel = loading = new CancellationTokenSource();
-        Source = uri;
         SourceChanged?.Invoke(this, EventArgs.Empty);
         var title = "";
         var success = false;
         var status = Status.Unknown;
         try
         {
-            using var response = await client.GetAsync(uri, cancel.Token);
+            using var response = await client.GetAsync(Source, cancel.Token);
             var text = await response.Content.ReadAsStringAsync();
             title = Regex.Match(text, "(?is)<title[^>]*>(.*?)</title>").Groups[1].Value;
             success = response.IsSuccessStatusCode;
